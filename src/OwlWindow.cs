@@ -49,7 +49,8 @@ namespace ZalreZo {
    // Release after no drag counts as a click and shows the status popup. The position is saved
    // either way.
    owl.MouseLeftButtonUp+=(param0,param1)=>{ owl.ReleaseMouseCapture(); if(!dragging){ ShowStatus(); owl.Wave(); } dragging=false; Save();};
-   owl.MouseRightButtonUp+=(param0,param1)=>Menu().Show(Forms.Cursor.Position);
+   // The fresh strip is disposed once it closes, after the clicked item's handler has run.
+   owl.MouseRightButtonUp+=(param0,param1)=>{ var m=Menu(); m.Closed+=(param0_2,param1_2)=>Dispatcher.BeginInvoke(new Action(m.Dispose)); m.Show(Forms.Cursor.Position);};
    KeyDown+=(sender,e)=>{ if(e.Key==Key.Escape)Hide(); if(e.Key==Key.Space){e.Handled=true;owl.Wave();} if(e.Key==Key.Return)OpenDashboard();};
    // Moves are saved only once loaded, so the initial placement does not overwrite the stored
    // state before Place runs.
@@ -62,11 +63,11 @@ namespace ZalreZo {
   }
   private string T(string ru,string en){return prefs.Language=="en"?en:ru;}
   /// <summary>
-  /// A negative stored coordinate means no position was saved, so the owl goes to the work area's
+  /// A stored coordinate of -1 means no position was saved, so the owl goes to the work area's
   /// bottom-right corner. Otherwise it is clamped so the window stays inside the virtual screen
   /// across all monitors.
   /// </summary>
-  private void Place(){Rect work=SystemParameters.WorkArea; double x=prefs.Left, y=prefs.Top; Left=x<0?work.Right-Width-24:Math.Max(SystemParameters.VirtualScreenLeft,Math.Min(x,SystemParameters.VirtualScreenLeft+SystemParameters.VirtualScreenWidth-Width)); Top=y<0?work.Bottom-Height-20:Math.Max(SystemParameters.VirtualScreenTop,Math.Min(y,SystemParameters.VirtualScreenTop+SystemParameters.VirtualScreenHeight-Height));}
+  private void Place(){Rect work=SystemParameters.WorkArea; double x=prefs.Left, y=prefs.Top; Left=x==-1?work.Right-Width-24:Math.Max(SystemParameters.VirtualScreenLeft,Math.Min(x,SystemParameters.VirtualScreenLeft+SystemParameters.VirtualScreenWidth-Width)); Top=y==-1?work.Bottom-Height-20:Math.Max(SystemParameters.VirtualScreenTop,Math.Min(y,SystemParameters.VirtualScreenTop+SystemParameters.VirtualScreenHeight-Height));}
   private void Save(){ if(testing)return; try{prefs.Left=Left;prefs.Top=Top;Directory.CreateDirectory(Path.GetDirectoryName(stateFile));File.WriteAllText(stateFile,json.Serialize(prefs));}catch{}}
   public void Reveal(){Show();Activate();owl.Wave();}
   private void OpenDashboard()=>Process.Start(new ProcessStartInfo("http://127.0.0.1:7090/"){UseShellExecute=true});
@@ -145,6 +146,6 @@ namespace ZalreZo {
   /// The mood checks expect this priority: offline, then alert, attention, thinking (warnings),
   /// working, and finally calm.
   /// </summary>
-  private void SelfTest(){string directory=Path.Combine(root,".tmp","owl-widget-selftest");Directory.CreateDirectory(directory);Width=Height=160;foreach(string m in new[]{"calm","working","happy","attention","alert","thinking","resting","offline"}){owl.RenderPose(m,2.7);owl.Measure(new Size(256,256));owl.Arrange(new Rect(0,0,256,256));owl.UpdateLayout();var encoder=new PngBitmapEncoder();var bmp=new RenderTargetBitmap(256,256,96,96,PixelFormats.Pbgra32);bmp.Render(owl);encoder.Frames.Add(BitmapFrame.Create(bmp));using(var stream=File.Create(Path.Combine(directory,m+".png")))encoder.Save(stream);}if(OwlState.Select(false,2,1,1,1)!="offline"||OwlState.Select(true,2,1,1,1)!="alert"||OwlState.Select(true,2,1,0,1)!="attention"||OwlState.Select(true,2,0,0,1)!="thinking"||OwlState.Select(true,2,0,0,0)!="working"||OwlState.Select(true,0,0,0,0)!="calm")throw new Exception("Mood priority test failed");File.WriteAllText(Path.Combine(directory,"result.json"),json.Serialize(new{AllowsTransparency,Width=0,Height=96,Frames=8,Renderer="cached vector rig",Status="passed",SoundCooldown=90,Failures=0}));}
+  private void SelfTest(){string directory=Path.Combine(root,".tmp","owl-widget-selftest");Directory.CreateDirectory(directory);Width=Height=160;foreach(string m in new[]{"calm","working","happy","attention","alert","thinking","resting","offline"}){owl.RenderPose(m,2.7);owl.Measure(new Size(256,256));owl.Arrange(new Rect(0,0,256,256));owl.UpdateLayout();var encoder=new PngBitmapEncoder();var bmp=new RenderTargetBitmap(256,256,96,96,PixelFormats.Pbgra32);bmp.Render(owl);encoder.Frames.Add(BitmapFrame.Create(bmp));using(var stream=File.Create(Path.Combine(directory,m+".png")))encoder.Save(stream);}if(OwlState.Select(false,2,1,1,1)!="offline"||OwlState.Select(true,2,1,1,1)!="alert"||OwlState.Select(true,2,1,0,1)!="attention"||OwlState.Select(true,2,0,0,1)!="thinking"||OwlState.Select(true,2,0,0,0)!="working"||OwlState.Select(true,0,0,0,0)!="calm")throw new Exception("Mood priority test failed");File.WriteAllText(Path.Combine(directory,"result.json"),json.Serialize(new{AllowsTransparency,Width,Height,Frames=8,Renderer="cached vector rig",Status="passed",SoundCooldown=90,Failures=0}));}
  }
 }
