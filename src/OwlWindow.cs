@@ -13,7 +13,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using System.Runtime.CompilerServices;
 using System.Windows.Media.Imaging;
 using Forms = System.Windows.Forms;
 

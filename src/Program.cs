@@ -1,12 +1,6 @@
 using System;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
-using System.Web.Script.Serialization;
 
 namespace ZalreZo
 {
