@@ -40,24 +40,24 @@ namespace ZalreZo {
    try{ string raw=File.ReadAllText(stateFile); prefs=json.Deserialize<Preferences>(raw); if(!raw.Contains("\"Version\"")){ prefs.Size=96; prefs.Version=2; } }catch{prefs=new Preferences();} if(prefs==null)prefs=new Preferences(); prefs.Size=Math.Max(64,Math.Min(160,prefs.Size));
    Title="Selrirex — Owl companion"; Width=Height=prefs.Size; WindowStyle=WindowStyle.None; ResizeMode=ResizeMode.NoResize; AllowsTransparency=true; Background=Brushes.Transparent; ShowInTaskbar=diagnostics; Topmost=prefs.AlwaysOnTop; UseLayoutRounding=false;
    owl=new OwlAvatar(Path.Combine(root,"widget","owl-avatar.svg")){Width=prefs.Size,Height=prefs.Size,Motion=prefs.Motion,Cursor=Cursors.Hand}; Content=owl;
-   SizeChanged+=(param0,param1)=>{ owl.Width=ActualWidth; owl.Height=ActualHeight; };
+   SizeChanged+=(_,__)=>{ owl.Width=ActualWidth; owl.Height=ActualHeight; };
    owl.MouseLeftButtonDown+=(sender,e)=>{ if(e.ClickCount==2)OpenDashboard(); else {down=e.GetPosition(this); dragging=false; owl.CaptureMouse();}};
    // The pointer must move at least 5 pixels (Manhattan distance) before the press becomes a drag,
    // so small jitter during a click still counts as a click.
    owl.MouseMove+=(sender,e)=>{ if(e.LeftButton!=MouseButtonState.Pressed||!owl.IsMouseCaptured)return; Point p=e.GetPosition(this); if(!dragging && Math.Abs(p.X-down.X)+Math.Abs(p.Y-down.Y)<5)return; dragging=true; Left+=p.X-down.X; Top+=p.Y-down.Y;};
    // Release after no drag counts as a click and shows the status popup. The position is saved
    // either way.
-   owl.MouseLeftButtonUp+=(param0,param1)=>{ owl.ReleaseMouseCapture(); if(!dragging){ ShowStatus(); owl.Wave(); } dragging=false; Save();};
+   owl.MouseLeftButtonUp+=(_,__)=>{ owl.ReleaseMouseCapture(); if(!dragging){ ShowStatus(); owl.Wave(); } dragging=false; Save();};
    // The fresh strip is disposed once it closes, after the clicked item's handler has run.
-   owl.MouseRightButtonUp+=(param0,param1)=>{ var m=Menu(); m.Closed+=(param0_2,param1_2)=>Dispatcher.BeginInvoke(new Action(m.Dispose)); m.Show(Forms.Cursor.Position);};
+   owl.MouseRightButtonUp+=(sender,e)=>{ var m=Menu(); m.Closed+=(_,__)=>Dispatcher.BeginInvoke(new Action(m.Dispose)); m.Show(Forms.Cursor.Position);};
    KeyDown+=(sender,e)=>{ if(e.Key==Key.Escape)Hide(); if(e.Key==Key.Space){e.Handled=true;owl.Wave();} if(e.Key==Key.Return)OpenDashboard();};
    // Moves are saved only once loaded, so the initial placement does not overwrite the stored
    // state before Place runs.
-   LocationChanged+=(param0,param1)=>{ if(IsLoaded)Save(); };
+   LocationChanged+=(_,__)=>{ if(IsLoaded)Save(); };
    // Self-test mode renders, checks and closes before the tray or polling start. In normal mode
    // the first poll runs at once instead of waiting five seconds.
-   Loaded+=async(param0,param1)=>{ Place(); if(testing){ SelfTest(); Close(); return; } BuildTray(); polling.Interval=TimeSpan.FromSeconds(5); polling.Tick+=async(param0_2,param1_2)=>await Poll(); polling.Start(); await Poll(); };
-   Closed+=(param0,param1)=>{ polling.Stop(); tray.Visible=false; tray.Dispose(); http.Dispose(); if(player!=null)player.Dispose(); if(soundBuffer!=null)soundBuffer.Dispose(); Save(); };
+   Loaded+=async(sender,e)=>{ Place(); if(testing){ SelfTest(); Close(); return; } BuildTray(); polling.Interval=TimeSpan.FromSeconds(5); polling.Tick+=async(_,__)=>await Poll(); polling.Start(); await Poll(); };
+   Closed+=(_,__)=>{ polling.Stop(); tray.Visible=false; tray.Dispose(); http.Dispose(); if(player!=null)player.Dispose(); if(soundBuffer!=null)soundBuffer.Dispose(); Save(); };
    http.Timeout=TimeSpan.FromSeconds(3);
   }
   private string T(string ru,string en){return prefs.Language=="en"?en:ru;}
@@ -124,23 +124,23 @@ namespace ZalreZo {
    // A short synthesized double chirp as 16-bit mono PCM; no sound asset needed.
    w.Write(System.Text.Encoding.ASCII.GetBytes("RIFF"));w.Write(36+n*2);w.Write(System.Text.Encoding.ASCII.GetBytes("WAVEfmt "));w.Write(16);w.Write((short)1);w.Write((short)1);w.Write(rate);w.Write(rate*2);w.Write((short)2);w.Write((short)16);w.Write(System.Text.Encoding.ASCII.GetBytes("data"));w.Write(n*2);double ph=0;for(int i=0;i<n;i++){double t=i/(double)rate;double local=t%0.21;double envelope=local<0.16?Math.Pow(Math.Sin(Math.PI*local/0.16),2):0;double freq=(kind=="alert"?740:540)-(local*850);ph+=2*Math.PI*freq/rate;w.Write((short)(Math.Sin(ph)*envelope*1500));}soundBuffer.Position=0;
    player=new SoundPlayer(soundBuffer);player.Play();}catch{}}
-  private void ShowStatus(){ owl.Acknowledge(); var pop=new Popup{PlacementTarget=this,Placement=PlacementMode.Left,AllowsTransparency=true,StaysOpen=false}; var panel=new StackPanel{Margin=new Thickness(14),MaxWidth=260};panel.Children.Add(new TextBlock{Text="Selrirex · "+MoodLabel(mood),Foreground=Brushes.Bisque,FontSize=14,TextWrapping=TextWrapping.Wrap});panel.Children.Add(new TextBlock{Text=lastStatus,Foreground=Brushes.LightGray,FontSize=12,Margin=new Thickness(0,8,0,12),TextWrapping=TextWrapping.Wrap}); var button=new Button{Content=T("Открыть табло","Open dashboard"),Padding=new Thickness(10,5,10,5)}; button.Click+=(param0,param1)=>{pop.IsOpen=false;OpenDashboard();}; panel.Children.Add(button); pop.Child=new Border{Background=new SolidColorBrush(Color.FromRgb(32,32,32)),BorderBrush=new SolidColorBrush(Color.FromRgb(74,74,74)),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(12),Child=panel}; pop.IsOpen=true;}
+  private void ShowStatus(){ owl.Acknowledge(); var pop=new Popup{PlacementTarget=this,Placement=PlacementMode.Left,AllowsTransparency=true,StaysOpen=false}; var panel=new StackPanel{Margin=new Thickness(14),MaxWidth=260};panel.Children.Add(new TextBlock{Text="Selrirex · "+MoodLabel(mood),Foreground=Brushes.Bisque,FontSize=14,TextWrapping=TextWrapping.Wrap});panel.Children.Add(new TextBlock{Text=lastStatus,Foreground=Brushes.LightGray,FontSize=12,Margin=new Thickness(0,8,0,12),TextWrapping=TextWrapping.Wrap}); var button=new Button{Content=T("Открыть табло","Open dashboard"),Padding=new Thickness(10,5,10,5)}; button.Click+=(_,__)=>{pop.IsOpen=false;OpenDashboard();}; panel.Children.Add(button); pop.Child=new Border{Background=new SolidColorBrush(Color.FromRgb(32,32,32)),BorderBrush=new SolidColorBrush(Color.FromRgb(74,74,74)),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(12),Child=panel}; pop.IsOpen=true;}
   /// <summary>
   /// Changing the size re-runs Place so the larger window is clamped back on screen.
   /// </summary>
-  private Forms.ContextMenuStrip Menu(){ var m=new Forms.ContextMenuStrip(); m.Items.Add(T("Показать Selrirex","Show Selrirex"),null,(param0,param1)=>Reveal()); m.Items.Add(T("Открыть табло","Open dashboard"),null,(param0,param1)=>OpenDashboard()); m.Items.Add(T("Помахать крылом","Wave hello"),null,(param0,param1)=>owl.Wave()); var size=new Forms.ToolStripMenuItem(T("Размер","Size")); foreach(int s in new[]{64,80,96,120,160}){int v=s; var it=new Forms.ToolStripMenuItem(s+" px"){Checked=prefs.Size==s}; it.Click+=(param0,param1)=>{prefs.Size=v;Width=Height=v;Place();Save();}; size.DropDownItems.Add(it);} m.Items.Add(size);
-   var motion=new Forms.ToolStripMenuItem(T("Живая анимация","Living animation")){Checked=prefs.Motion}; motion.Click+=(param0,param1)=>{prefs.Motion=!prefs.Motion;owl.Motion=prefs.Motion;Save();}; m.Items.Add(motion);
-   var sound=new Forms.ToolStripMenuItem(T("Тихие звуки (редко)","Soft sounds (infrequent)")){Checked=prefs.Sound}; sound.Click+=(param0,param1)=>{prefs.Sound=!prefs.Sound;Save();}; m.Items.Add(sound);
-   var top=new Forms.ToolStripMenuItem(T("Поверх окон","Always on top")){Checked=prefs.AlwaysOnTop}; top.Click+=(param0,param1)=>{prefs.AlwaysOnTop=!prefs.AlwaysOnTop;Topmost=prefs.AlwaysOnTop;Save();}; m.Items.Add(top);
-   var emotions=new Forms.ToolStripMenuItem(T("Посмотреть эмоции · демо","Preview emotions · demo")); foreach(string e in new[]{"calm","working","happy","attention","alert","thinking","resting","offline"}){string moodName=e;emotions.DropDownItems.Add(MoodLabel(moodName),null,(param0,param1)=>{demoUntil=DateTime.UtcNow.AddSeconds(8);ApplyMood(moodName,false);if(moodName=="alert")Chirp(moodName);});} m.Items.Add(emotions);
-   m.Items.Add("Русский / English",null,(param0,param1)=>{prefs.Language=prefs.Language=="ru"?"en":"ru";Save();}); m.Items.Add(new Forms.ToolStripSeparator());
-   m.Items.Add(T("Скрыть / свернуть в трей","Hide / minimize to tray"),null,(param0,param1)=>{Hide();Save();}); m.Items.Add(T("Закрыть только виджет","Exit widget only"),null,(param0,param1)=>Close()); return m;}
+  private Forms.ContextMenuStrip Menu(){ var m=new Forms.ContextMenuStrip(); m.Items.Add(T("Показать Selrirex","Show Selrirex"),null,(_,__)=>Reveal()); m.Items.Add(T("Открыть табло","Open dashboard"),null,(_,__)=>OpenDashboard()); m.Items.Add(T("Помахать крылом","Wave hello"),null,(_,__)=>owl.Wave()); var size=new Forms.ToolStripMenuItem(T("Размер","Size")); foreach(int s in new[]{64,80,96,120,160}){int v=s; var it=new Forms.ToolStripMenuItem(s+" px"){Checked=prefs.Size==s}; it.Click+=(_,__)=>{prefs.Size=v;Width=Height=v;Place();Save();}; size.DropDownItems.Add(it);} m.Items.Add(size);
+   var motion=new Forms.ToolStripMenuItem(T("Живая анимация","Living animation")){Checked=prefs.Motion}; motion.Click+=(_,__)=>{prefs.Motion=!prefs.Motion;owl.Motion=prefs.Motion;Save();}; m.Items.Add(motion);
+   var sound=new Forms.ToolStripMenuItem(T("Тихие звуки (редко)","Soft sounds (infrequent)")){Checked=prefs.Sound}; sound.Click+=(_,__)=>{prefs.Sound=!prefs.Sound;Save();}; m.Items.Add(sound);
+   var top=new Forms.ToolStripMenuItem(T("Поверх окон","Always on top")){Checked=prefs.AlwaysOnTop}; top.Click+=(_,__)=>{prefs.AlwaysOnTop=!prefs.AlwaysOnTop;Topmost=prefs.AlwaysOnTop;Save();}; m.Items.Add(top);
+   var emotions=new Forms.ToolStripMenuItem(T("Посмотреть эмоции · демо","Preview emotions · demo")); foreach(string e in new[]{"calm","working","happy","attention","alert","thinking","resting","offline"}){string moodName=e;emotions.DropDownItems.Add(MoodLabel(moodName),null,(_,__)=>{demoUntil=DateTime.UtcNow.AddSeconds(8);ApplyMood(moodName,false);if(moodName=="alert")Chirp(moodName);});} m.Items.Add(emotions);
+   m.Items.Add("Русский / English",null,(_,__)=>{prefs.Language=prefs.Language=="ru"?"en":"ru";Save();}); m.Items.Add(new Forms.ToolStripSeparator());
+   m.Items.Add(T("Скрыть / свернуть в трей","Hide / minimize to tray"),null,(_,__)=>{Hide();Save();}); m.Items.Add(T("Закрыть только виджет","Exit widget only"),null,(_,__)=>Close()); return m;}
   /// <summary>
   /// The menu is rebuilt on each opening so check marks and language follow the current
   /// preferences. Items are moved from the new strip, because adding an item removes it from its
   /// old owner, so the loop always takes index 0.
   /// </summary>
-  private void BuildTray(){ using(System.Drawing.Bitmap bitmap=new System.Drawing.Bitmap(Path.Combine(root,"brand","exports","mark-champagne-64.png"))){ tray.Icon=System.Drawing.Icon.FromHandle(bitmap.GetHicon()); } tray.Text="Selrirex"; tray.Visible=true; tray.MouseClick+=(sender,e)=>{if(e.Button==Forms.MouseButtons.Left)Reveal();}; tray.ContextMenuStrip=Menu(); tray.ContextMenuStrip.Opening+=(param0,param1)=>{var fresh=Menu();tray.ContextMenuStrip.Items.Clear();while(fresh.Items.Count>0)tray.ContextMenuStrip.Items.Add(fresh.Items[0]);fresh.Dispose();};}
+  private void BuildTray(){ using(System.Drawing.Bitmap bitmap=new System.Drawing.Bitmap(Path.Combine(root,"brand","exports","mark-champagne-64.png"))){ tray.Icon=System.Drawing.Icon.FromHandle(bitmap.GetHicon()); } tray.Text="Selrirex"; tray.Visible=true; tray.MouseClick+=(sender,e)=>{if(e.Button==Forms.MouseButtons.Left)Reveal();}; tray.ContextMenuStrip=Menu(); tray.ContextMenuStrip.Opening+=(_,__)=>{var fresh=Menu();tray.ContextMenuStrip.Items.Clear();while(fresh.Items.Count>0)tray.ContextMenuStrip.Items.Add(fresh.Items[0]);fresh.Dispose();};}
   /// <summary>
   /// The mood checks expect this priority: offline, then alert, attention, thinking (warnings),
   /// working, and finally calm.
